@@ -9,6 +9,31 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 
 namespace Bralalia.R1Bridge {
+internal static class Program {
+    internal const string Name = "Bralalia R1 Bridge";
+
+    [STAThread]
+    private static void Main() {
+        BridgeConfig config = BridgeConfig.Load(AppDomain.CurrentDomain.BaseDirectory);
+        using (ReaderService reader = new ReaderService(config)) {
+            string state = "R1 未连接";
+            if (config.auto_connect) {
+                // A failed connect leaves the bridge running, disconnected, with the reason shown.
+                try { reader.Connect(); state = "R1 已连接"; }
+                catch (Exception ex) { state = ex.Message; }
+            }
+            Application.EnableVisualStyles();
+            using (Form window = new Form { Text = Name, Width = 520, Height = 160 }) {
+                window.Controls.Add(new Label {
+                    Dock = DockStyle.Fill, Padding = new Padding(12),
+                    Text = "本地服务地址：http://127.0.0.1:" + config.port + "/\r\n\r\n" + state
+                });
+                Application.Run(window);
+            }
+        }
+    }
+}
+
 public sealed class BridgeConfig {
     public int port { get; set; }
     public string[] allowed_origins { get; set; }
@@ -26,7 +51,8 @@ public sealed class BridgeConfig {
         // throws out of Load.
         if (File.Exists(path)) {
             string text = File.ReadAllText(path, System.Text.Encoding.UTF8);
-            config = new JavaScriptSerializer().Deserialize<BridgeConfig>(text);
+            // Mono's serializer refuses a bare JSON null, which the .NET Framework reads as null.
+            config = text.Trim() == "null" ? null : new JavaScriptSerializer().Deserialize<BridgeConfig>(text);
         }
         if (config == null) {
             config = new BridgeConfig();
