@@ -15,18 +15,20 @@ internal static class Program {
     [STAThread]
     private static void Main() {
         BridgeConfig config = BridgeConfig.Load(AppDomain.CurrentDomain.BaseDirectory);
-        using (ReaderService reader = new ReaderService(config)) {
+        using (ReaderService reader = new ReaderService(config))
+        using (BridgeServer server = new BridgeServer(config, reader)) {
             string state = "R1 未连接";
             if (config.auto_connect) {
                 // A failed connect leaves the bridge running, disconnected, with the reason shown.
                 try { reader.Connect(); state = "R1 已连接"; }
                 catch (Exception ex) { state = ex.Message; }
             }
+            server.Start();
             Application.EnableVisualStyles();
             using (Form window = new Form { Text = Name, Width = 520, Height = 160 }) {
                 window.Controls.Add(new Label {
                     Dock = DockStyle.Fill, Padding = new Padding(12),
-                    Text = "本地服务地址：http://127.0.0.1:" + config.port + "/\r\n\r\n" + state
+                    Text = "本地服务地址：" + server.Address + "\r\n\r\n" + state
                 });
                 Application.Run(window);
             }
