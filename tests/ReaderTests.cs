@@ -26,11 +26,12 @@ public class ReaderTests {
         private readonly ReaderService reader;
         private readonly BridgeServer server;
         private readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
+        internal WebHeaderCollection Headers;
 
         internal Bridge(string field, string identityFile = "") {
             string dir = Samples.TempDirectory();
             Field = Path.Combine(dir, "field.txt");
-            if (field != null) File.WriteAllText(Field, field);
+            File.WriteAllText(Field, field);
             Environment.SetEnvironmentVariable("R1_FIELD_FILE", Field);
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
@@ -70,7 +71,6 @@ public class ReaderTests {
                 return text.Length == 0 ? null : serializer.Deserialize<Dictionary<string, object>>(text);
             }
         }
-        internal WebHeaderCollection Headers;
 
         internal Dictionary<string, object>[] ConnectAndRead(int count) {
             Assert.Equal(true, Call(200, "POST", "/connect")["connected"]);
