@@ -7,6 +7,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include <unistd.h>
 
 #define LINK_ID 1
 #define DEVICE_ID 0x5231 /* the simulated reader's own id */
@@ -71,8 +72,7 @@ static int read_field(struct tag *tags) {
  * unplugged reports the loss once. */
 static int device_ready(void) {
     if (!usb_open || lost) return 0;
-    FILE *f = fopen(field_path(), "r");
-    if (f) { fclose(f); return 1; }
+    if (access(field_path(), F_OK) == 0) return 1;
     lost = 1; inventory = 0;
     if (selected >= 0 && on_disconnect) on_disconnect(LINK_ID);
     return 0;
