@@ -297,6 +297,7 @@ internal sealed class ReaderService : IDisposable {
         long forget = TimeSpan.FromMilliseconds(config.presence_ms * 8).Ticks;
         var rows = new List<TagObservation>();
         var remove = new List<string>();
+        var output = new List<Dictionary<string, object>>();
         lock (tagLock) {
             foreach (var pair in tags) {
                 long age = now - pair.Value.LastSeenUtcTicks;
@@ -304,13 +305,13 @@ internal sealed class ReaderService : IDisposable {
                 if (age > forget) remove.Add(pair.Key);
             }
             foreach (string key in remove) tags.Remove(key);
+            // Sorted and copied under tagLock, so the reader thread cannot change a row meanwhile.
+            rows.Sort(delegate(TagObservation left, TagObservation right) {
+                int value = right.LastSeenUtcTicks.CompareTo(left.LastSeenUtcTicks);
+                return value == 0 ? right.Rssi.CompareTo(left.Rssi) : value;
+            });
+            foreach (TagObservation row in rows) output.Add(row.ToDictionary());
         }
-        rows.Sort(delegate(TagObservation left, TagObservation right) {
-            int value = right.LastSeenUtcTicks.CompareTo(left.LastSeenUtcTicks);
-            return value == 0 ? right.Rssi.CompareTo(left.Rssi) : value;
-        });
-        var output = new List<Dictionary<string, object>>();
-        foreach (TagObservation row in rows) output.Add(row.ToDictionary());
         return output;
     }
 
