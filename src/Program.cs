@@ -155,9 +155,9 @@ internal static class WorkstationIdentity
         // re-serialized payload.
         string canonical = "bralalia-r1-v2\n" + serverOrigin + "\n" + path + "\n" + issued + "\n" + body;
         string signature;
-        using (HMACSHA256 sha256 = new HMACSHA256(secret))
+        using (HMACSHA256 hmac = new HMACSHA256(secret))
         {
-            signature = BitConverter.ToString(sha256.ComputeHash(Encoding.UTF8.GetBytes(canonical))).Replace("-", "").ToLowerInvariant();
+            signature = BitConverter.ToString(hmac.ComputeHash(Encoding.UTF8.GetBytes(canonical))).Replace("-", "").ToLowerInvariant();
         }
         // Zeroes the decoded key bytes once the HMAC is computed.
         Array.Clear(secret, 0, secret.Length);

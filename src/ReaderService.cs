@@ -233,10 +233,10 @@ internal sealed class ReaderService : IDisposable {
                 throw new ArgumentOutOfRangeException("requested", "功率必须在 " + config.min_power + "～" + config.max_power + " dBm 之间。");
             // Inventory restarts even when setting power fails, and power changes only on success.
             // An exception from the restart replaces the original one.
-            bool was = inventory;
-            if (was) StopInventoryInternal();
+            bool wasInventory = inventory;
+            if (wasInventory) StopInventoryInternal();
             try { SetPowerNative(requested); power = requested; }
-            finally { if (was && connected) StartInventoryInternal(); }
+            finally { if (wasInventory && connected) StartInventoryInternal(); }
             return Status();
         }
     }
@@ -271,14 +271,14 @@ internal sealed class ReaderService : IDisposable {
         string key = frame.Epc + "|" + frame.Tid;
         long now = DateTime.UtcNow.Ticks;
         lock (tagLock) {
-            TagObservation old;
-            if (!tags.TryGetValue(key, out old)) {
-                old = new TagObservation { Epc = frame.Epc, Tid = frame.Tid, FirstSeenUtcTicks = now };
-                tags[key] = old;
+            TagObservation observation;
+            if (!tags.TryGetValue(key, out observation)) {
+                observation = new TagObservation { Epc = frame.Epc, Tid = frame.Tid, FirstSeenUtcTicks = now };
+                tags[key] = observation;
             }
             // Reads counts every frame since the entry was created. Only ClearTags or the forget
             // window resets it.
-            old.Rssi = frame.Rssi; old.Antenna = frame.Antenna; old.Pc = frame.Pc; old.EpcLayout = frame.Layout; old.LastSeenUtcTicks = now; old.Reads++;
+            observation.Rssi = frame.Rssi; observation.Antenna = frame.Antenna; observation.Pc = frame.Pc; observation.EpcLayout = frame.Layout; observation.LastSeenUtcTicks = now; observation.Reads++;
         }
     }
     private static string Hex(byte[] value, int start, int count) {
