@@ -52,7 +52,7 @@ public sealed class BridgeConfig {
         // A missing file, or a file holding JSON null, falls back to defaults. Malformed JSON
         // throws out of Load.
         if (File.Exists(path)) {
-            string text = File.ReadAllText(path, System.Text.Encoding.UTF8);
+            string text = File.ReadAllText(path, Encoding.UTF8);
             // Mono's serializer refuses a bare JSON null, which the .NET Framework reads as null.
             config = text.Trim() == "null" ? null : new JavaScriptSerializer().Deserialize<BridgeConfig>(text);
         }
